@@ -537,7 +537,7 @@ namespace DllDasherWrapper
                             if ( m_qInputMedia.Count > 0 ) {
                                 inputMediaObj = m_qInputMedia.Dequeue();
                             } else {
-                                Thread.Sleep( 100 );
+                                Monitor.Wait( m_qInputMedia, 100 );
                                 continue;
                             }
                         }
