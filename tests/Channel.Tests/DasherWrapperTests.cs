@@ -163,12 +163,16 @@ namespace Channel.Tests
             Input(wrapper, Frame(FrameData(1)));
             AssertSegment(root, 1, frames);
 
+            var clock = Stopwatch.StartNew();
             Assert.Equal(DASHER_STATUS_T.DASHER_OK, wrapper.Destroy());
+            Assert.True(clock.ElapsedMilliseconds < 2000, "Destroy waited " + clock.ElapsedMilliseconds + " ms");
             Assert.Equal(frames, ReadSegment(root, 1));
 
             wrapper.SetRootDirPrefix(secondRoot);
             Input(wrapper, Frame(FrameData(5)));
             AssertSegment(secondRoot, 1, FrameData(5));
+            Assert.Equal(DASHER_STATUS_T.DASHER_OK, wrapper.Destroy());
+            Assert.Equal(DASHER_STATUS_T.DASHER_ERROR, wrapper.Destroy());
         }
 
         class LineListener : TraceListener
@@ -181,15 +185,22 @@ namespace Channel.Tests
         [Fact]
         public void LogShowsTheInputInfoAndTheDashersCreateError()
         {
-            string file = Path.GetTempFileName();
-            var wrapper = NewWrapper(Path.Combine(file, "root"));
+            var wrapper = NewWrapper(NewRoot());
             var listener = new LineListener();
             double version = 0;
 
+            Input(wrapper, Frame(FrameData(0)));
+            wrapper.Destroy();
+            wrapper.SetRootDirPrefix(Path.Combine(Path.GetTempFileName(), "root"));
+            int threads = Directory.GetDirectories("/proc/self/task").Length;
             Trace.Listeners.Add(listener);
             try
             {
-                Input(wrapper, Frame(FrameData(0)));
+                for (int n = 0; n < 10; n++)
+                {
+                    Input(wrapper, Frame(FrameData(n)));
+                }
+                Thread.Sleep(500);
             }
             finally
             {
@@ -198,6 +209,8 @@ namespace Channel.Tests
 
             Assert.Contains("[INFO] InputMedia Info WIDTH[16] HEIGHT[16] FPS[5] GOP[5]", listener.Lines);
             Assert.Contains("[ERROR] Create() : dasher create fail, errCode [DASHER_ERROR_PREFIX]", listener.Lines);
+            Assert.DoesNotContain(listener.Lines, line => line.StartsWith("[EXCEPTION]"));
+            Assert.True(Directory.GetDirectories("/proc/self/task").Length - threads < 5, "a thread started for each frame");
             Assert.Equal(DASHER_STATUS_T.DASHER_ERROR, wrapper.GetVersion(ref version));
         }
 
@@ -226,6 +239,7 @@ namespace Channel.Tests
             Input(wrapper, Frame(FrameData(0)));
             Input(wrapper, Frame(oversized));
             Input(wrapper, Frame(FrameData(2), codec: (CODEC_TYPE)1)); // another codec
+            Input(wrapper, Frame(new byte[0]));
             Input(wrapper, Frame(FrameData(3)));
 
             AssertSegment(root, 1, FrameData(0).Concat(FrameData(3)).ToArray());

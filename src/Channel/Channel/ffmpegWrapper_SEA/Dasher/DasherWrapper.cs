@@ -247,6 +247,7 @@ namespace DllDasherWrapper
         bool m_isSegmentJustDone;
 
         Thread m_DasherProcessingThread;
+        volatile bool m_bThreadRun;
         Queue<MediaObj> m_qInputMedia;
         
         public DasherWrapper()
@@ -285,8 +286,13 @@ namespace DllDasherWrapper
 
             try
             {
-                m_DasherProcessingThread = new Thread( new ThreadStart( DasherProcessingThreadFunc ) );
-                m_DasherProcessingThread.Start();
+                if (m_DasherProcessingThread == null)
+                {
+                    m_bThreadRun = true;
+                    m_DasherProcessingThread = new Thread( new ThreadStart( DasherProcessingThreadFunc ) );
+                    m_DasherProcessingThread.IsBackground = true;
+                    m_DasherProcessingThread.Start();
+                }
             }
             catch ( Exception ex )
             {
@@ -398,7 +404,8 @@ namespace DllDasherWrapper
                                                                  m_createParams.resolution.height,
                                                                  m_createParams.fps,
                                                                  m_createParams.sizeOfGOP ) );
-                this.Create();
+                if (DASHER_STATUS_T.DASHER_OK != this.Create())
+                    return;
             }
 
             try
@@ -449,6 +456,7 @@ namespace DllDasherWrapper
             {
                 if (m_DasherProcessingThread != null)
                 {
+                    m_bThreadRun = false;
                     if (!m_DasherProcessingThread.Join(3000)) // 3초
                     {
                         m_DasherProcessingThread.Abort();                        
@@ -459,31 +467,37 @@ namespace DllDasherWrapper
                 if (IntPtr.Zero != m_inputBuffer.bufferPointer)
                 {
                     Marshal.FreeHGlobal(m_inputBuffer.bufferPointer);
+                    m_inputBuffer.bufferPointer = IntPtr.Zero;
                 }
 
                 if (IntPtr.Zero != m_unmanagedCommandParams)
                 {
                     Marshal.FreeHGlobal(m_unmanagedCommandParams);
+                    m_unmanagedCommandParams = IntPtr.Zero;
                 }
 
                 if (IntPtr.Zero != m_unmanagedCommandStatus)
                 {
                     Marshal.FreeHGlobal( m_unmanagedCommandStatus );
+                    m_unmanagedCommandStatus = IntPtr.Zero;
                 }
 
                 if (IntPtr.Zero != m_unmanagedBufferArgs)
                 {
                     Marshal.FreeHGlobal(m_unmanagedBufferArgs);
+                    m_unmanagedBufferArgs = IntPtr.Zero;
                 }
 
                 if (IntPtr.Zero != m_unmanagedInputArgs)
                 {
                     Marshal.FreeHGlobal(m_unmanagedInputArgs);
+                    m_unmanagedInputArgs = IntPtr.Zero;
                 }
 
                 if (IntPtr.Zero != m_unmanagedOutputArgs)
                 {
                     Marshal.FreeHGlobal(m_unmanagedOutputArgs);
+                    m_unmanagedOutputArgs = IntPtr.Zero;
                 }
 
                 if (m_qInputMedia != null)
@@ -529,7 +543,7 @@ namespace DllDasherWrapper
             try
             {
                 MediaObj inputMediaObj;
-                while (true)
+                while (m_bThreadRun)
                 {
                     if ( m_qInputMedia != null ) {
                         lock ( m_qInputMedia )
@@ -554,7 +568,7 @@ namespace DllDasherWrapper
                             //H.264
                             if (((VideoFrame)baseFrame).m_nCodecType == CODEC_TYPE.MEDIA_CODEC_SVAC_VIDEO)
                             {
-                                uint[] arrNalUnitSize = new uint[baseFrame.nLength];
+                                uint[] arrNalUnitSize = new uint[baseFrame.nLength + 1];
                                 uint[] arrNalOffSet = new uint[baseFrame.nLength];
                                 byte[] arrNalUnitFrameType = new byte[baseFrame.nLength];
                                 Int32 nalUnitNum = 0;
@@ -576,8 +590,6 @@ namespace DllDasherWrapper
                                         m_inputBuffer.dataSize = Convert.ToUInt32( arrNalUnitSize[nalUnitNum] );
                                         //VideoFrame, AudioFrame
                                         m_inputBuffer.dataType = inputMediaObj.m_lstFrame[0].GetType() == typeof(VideoFrame) ? DASHER_DATA_TYPE_T.DATA_TYPE_VIDEO : DASHER_DATA_TYPE_T.DATA_TYPE_AUDIO;
-
-                                        nalUnitNum++;
 
                                         Marshal.StructureToPtr(m_inputBuffer, m_unmanagedBufferArgs, false);
                                         Marshal.StructureToPtr(m_inputArgs, m_unmanagedInputArgs, false);
@@ -626,6 +638,10 @@ namespace DllDasherWrapper
                                     {
                                         LogLib.LogManager.OutputDebugString("[EXCEPTION] DasherProcessingThreadFunc() : " + ex.Message, LogLib.SUB_LOG_TYPE.SUB_LOG_TYPE_1);
                                         LogLib.LogManager.OutputDebugString("[EXCEPTION] DasherProcessingThreadFunc() : " + ex.StackTrace, LogLib.SUB_LOG_TYPE.SUB_LOG_TYPE_1);
+                                    }
+                                    finally
+                                    {
+                                        nalUnitNum++;
                                     }
                                 }//while( arrNalUnitSize[nalUnitNum] != 0 )
                             }//if( ((VideoFrame)baseFrame).m_nCodecType == CODEC_TYPE.MEDIA_CODEC_SVAC_VIDEO )
