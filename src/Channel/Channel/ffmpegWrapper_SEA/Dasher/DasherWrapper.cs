@@ -17,13 +17,13 @@ namespace DllDasherWrapper
         #region DLL_IMPORT
 
         [DllImport("DllDasher.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern DASHER_STATUS_T dasher_create(dasher_create_params_t m_createParams, ref IntPtr dashHandle);
+        private static extern DASHER_STATUS_T dasher_create(dasher_create_params_t createParams, ref IntPtr dashHandle);
 
         [DllImport("DllDasher.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern DASHER_STATUS_T dasher_control(IntPtr dashHandle, IntPtr commandParams, IntPtr commandStatus);
 
         [DllImport("DllDasher.dll", CallingConvention = CallingConvention.Cdecl)]
-         private static extern DASHER_STATUS_T dasher_process(IntPtr dashHandle, IntPtr inputBuffer, IntPtr m_inputArgs, IntPtr m_outputArgs);
+        private static extern DASHER_STATUS_T dasher_process(IntPtr dashHandle, IntPtr inputBuffer, IntPtr inputArgs, IntPtr outputArgs);
 
         [DllImport("DllDasher.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern DASHER_STATUS_T dasher_destroy(IntPtr dashHandleVoid);
