@@ -430,17 +430,17 @@ namespace DllDasherWrapper
 
         public void SetAudioDuration(uint audioDuration)
         {
-            m_inputArgs.audioDuration = (uint)audioDuration;
+            m_inputArgs.audioDuration = audioDuration;
         }
 
         public void SetAudioEncoderDelay(uint audioEncoderDelay)
         {
-            m_inputArgs.audioEncoderDelay = (uint)audioEncoderDelay;
+            m_inputArgs.audioEncoderDelay = audioEncoderDelay;
         }
 
         public void SetAudioTimeStamp(uint timeStamp)
         {
-            m_inputArgs.audioStartTime = (uint)timeStamp;
+            m_inputArgs.audioStartTime = timeStamp;
         }
 
         public bool IsSegmentFinished(ref uint videoSegmentDuration)
@@ -587,7 +587,7 @@ namespace DllDasherWrapper
                                     {
                                         Marshal.Copy( baseFrame.m_btFrame, ( int )arrNalOffSet[nalUnitNum], m_inputBuffer.bufferPointer, ( int )arrNalUnitSize[nalUnitNum] );
 
-                                        m_inputBuffer.dataSize = Convert.ToUInt32( arrNalUnitSize[nalUnitNum] );
+                                        m_inputBuffer.dataSize = arrNalUnitSize[nalUnitNum];
                                         //VideoFrame, AudioFrame
                                         m_inputBuffer.dataType = inputMediaObj.m_lstFrame[0].GetType() == typeof(VideoFrame) ? DASHER_DATA_TYPE_T.DATA_TYPE_VIDEO : DASHER_DATA_TYPE_T.DATA_TYPE_AUDIO;
 
