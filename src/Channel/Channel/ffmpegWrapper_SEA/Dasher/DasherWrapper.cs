@@ -26,7 +26,7 @@ namespace DllDasherWrapper
         private static extern DASHER_STATUS_T dasher_process(IntPtr dashHandle, IntPtr inputBuffer, IntPtr inputArgs, IntPtr outputArgs);
 
         [DllImport("DllDasher.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern DASHER_STATUS_T dasher_destroy(IntPtr dashHandleVoid);
+        private static extern DASHER_STATUS_T dasher_destroy(IntPtr dashHandle);
 
         [DllImport("DllMediaParser.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr VideoReaderH264(byte[] videoBuffer, int videoBufferSize, uint[] nalOffSet, uint[] nalUnitSize, byte[] nalUnitFrameType);
