@@ -86,8 +86,8 @@ int dasher_create(dasher_create_params_t params, dasher_t **handle)
 
     if (!d)
         return DASHER_ERROR_NO_MEMORY;
-    memcpy(d->root, params.rootDirPrefix, 128);
-    memcpy(d->prefix, params.segmentPrefix, 32);
+    memcpy(d->root, params.rootDirPrefix, sizeof params.rootDirPrefix);
+    memcpy(d->prefix, params.segmentPrefix, sizeof params.segmentPrefix);
     if (d->root[0] && mkdir(d->root, 0755) != 0 && errno != EEXIST)
     {
         free(d);
